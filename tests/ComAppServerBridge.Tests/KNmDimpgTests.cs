@@ -119,9 +119,9 @@ namespace ComAppServerBridge.Tests
             var nombre = Proveedor("registros");
             Assert.Equal("a1\na2", Texto(puente.AS_GetRecords(nombre, 2, out cuenta, 0, null, ref vacio, ref owner)));
             Assert.Equal(2, cuenta);
-            Assert.Equal("", vacio);
             object valor = "1";
             Assert.Equal("a1\nb1", Texto(puente.AS_GetRecords(nombre, -1, out cuenta, 0, null, ref valor, ref owner)));
+            Assert.Equal("", valor);
         }
 
         [Fact]
