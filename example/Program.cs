@@ -25,6 +25,7 @@ class Program
         Console.WriteLine("ProgramLogin: " + codigo + " " + Texto(salida) + " " + error);
         if (codigo == 1) return;
         kactus.AsignaEmpresa(new object[] { args[4] });
+        Console.WriteLine("AsignaEmpresa: " + args[4]);
 
         var delta = Encoding.UTF8.GetBytes(args[2] + ";" + args[4] + "\n" + args[4] + ";nomina");
         Console.WriteLine("AS_ApplyUpdates: " + Texto(midas.AS_ApplyUpdates("empleados", delta, 0, out cuenta, ref owner)) + " errores " + cuenta + " filas " + owner);
