@@ -15,7 +15,7 @@ namespace AppServer
     public class AppServerService : IAppServerService
     {
         //Usuarios aceptados y datos MIDAS compartidos por todas las sesiones (filas por proveedor)
-        public static Dictionary<string, string> Usuarios = new Dictionary<string, string>();
+        static Dictionary<string, string> Usuarios = new Dictionary<string, string>();
         static readonly Dictionary<string, List<string>> Datos = new Dictionary<string, List<string>>();
         //Estado de la sesión
         string usuario, empresa;
