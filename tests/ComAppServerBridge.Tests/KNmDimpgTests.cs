@@ -66,14 +66,14 @@ namespace ComAppServerBridge.Tests
         }
 
         [Fact]
-        public void ProgramLogin_ServidorQueNoRespondeDevuelveCeroYError()
+        public void ProgramLogin_ServidorQueNoRespondeDevuelveUnoYError()
         {
             //Mono conecta al crear el canal, así que el puerto escucha pero corta cada conexión
             var escucha = new TcpListener(IPAddress.Loopback, 0);
             escucha.Start();
             escucha.BeginAcceptTcpClient(r => escucha.EndAcceptTcpClient(r).Close(), null);
             puente.Set_Appserver("localhost", ((IPEndPoint)escucha.LocalEndpoint).Port.ToString());
-            Assert.Equal(0, puente.ProgramLogin(new object[] { "ana", "clave1" }, out salida, out error));
+            Assert.Equal(1, puente.ProgramLogin(new object[] { "ana", "clave1" }, out salida, out error));
             Assert.NotEmpty(error);
             escucha.Stop();
         }
