@@ -17,14 +17,14 @@ namespace ComAppServerBridge
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_server;
+        private string g_port;
 
         //Método privado para llamar la inicialización del appserver
         private void InicializaServer()
         {
             //Llamamos al método Set_Appserver que conecta nuevamente al appserver
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_server, g_port);
             //Mandamos nuevamente el login al appserver
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
@@ -33,13 +33,13 @@ namespace ComAppServerBridge
             }
         }
         //Método inicializa la conexión con el appserver pasandole el server y el puerto
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string port)
         {
             //Guardamos el servidor y puerto en una variable para utilizarla en caso de reconectar
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_port = port;
 
-            com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IAppServerService>(server, port).Channel;
         }
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
@@ -525,7 +525,7 @@ namespace ComAppServerBridge
     [System.Runtime.InteropServices.GuidAttribute("E74BA465-94B2-4E7E-9A2C-82D913115116")]
     public interface IKNmDimpg
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string port);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
