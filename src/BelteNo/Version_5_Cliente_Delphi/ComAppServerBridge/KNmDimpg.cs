@@ -337,7 +337,7 @@ namespace ComAppServerBridge
             }
             catch (Exception ex)
             {
-                throw new COMException(Convert.ToString(ex.GetType().FullName + ex.Message));
+                throw new COMException(ex.GetType().FullName + ex.Message);
             }
         }
 
@@ -421,8 +421,7 @@ namespace ComAppServerBridge
             try
             {
                 object[] pDato = (object[])pDataIN;
-                var respuesta = com.GenerarRMT(pDato);
-                return respuesta;
+                return com.GenerarRMT(pDato);
             }
             catch (FaultException ex)
             {
